@@ -303,7 +303,7 @@ namespace PipeReader {
                         sampleIndex++;
                         channelIndex = 0; /* And then back */
                     }
-                    if (sampleIndex >= trackLength || currentCommand == CommandType.GET_CURRENT_VALUES)
+                    if (sampleIndex >= trackLength || (currentCommand == CommandType.GET_CURRENT_VALUES && channelIndex == 0))
                     {
                         sampleIndex = 0;
                         commandComplete = true;
