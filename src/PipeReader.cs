@@ -254,6 +254,7 @@ namespace PipeReader {
                         break;
                     }
                     channelIndex = 0; /* Reset channel index whatever */
+                    sampleIndex = 0; /* And sample index, which a reset mid-command leaves behind */
                     if (updatedChannelCount < 1 || updatedChannelCount > Config.settings.MaxChannels)
                     {
                         Console.WriteLine("Channel count out of range: " + updatedChannelCount);
