@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -16,8 +17,12 @@ namespace PipeReader.Tests {
         internal NetworkStream stream;
         internal PipeReader reader;
         internal Database database;
+        // What the program prints while this Houdini plays
+        internal StringWriter output = new StringWriter();
+        private TextWriter console = Console.Out;
 
         internal Houdini() {
+            Console.SetOut(output);
             Config.initialise();
             listener = new TcpListener(IPAddress.Loopback, Config.settings.RxPort);
             listener.Start();
@@ -58,6 +63,7 @@ namespace PipeReader.Tests {
         public void Dispose() {
             stream.Dispose();
             listener.Stop();
+            Console.SetOut(console);
         }
     }
 

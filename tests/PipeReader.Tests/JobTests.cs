@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Specialized;
-using System.IO;
 using Xunit;
 
 namespace PipeReader.Tests {
@@ -76,10 +75,7 @@ namespace PipeReader.Tests {
 
         [Fact]
         public void MappingOverridesSetTheOscAddress() {
-            TextWriter console = Console.Out;
             StringCollection overrides = Config.settings.MappingOverrides;
-            var output = new StringWriter();
-            Console.SetOut(output);
             try {
                 using var houdini = new Houdini();
                 using var osc = new OscReceiver(Config.settings.TxPort);
@@ -96,13 +92,12 @@ namespace PipeReader.Tests {
                 Config.settings["MappingOverrides"] = new StringCollection { "x=position" };
                 Config.initialise();
                 new Sender().send(houdini.database);
-                Assert.Contains("Expected integer channel index, not name", output.ToString());
+                Assert.Contains("Expected integer channel index, not name", houdini.output.ToString());
                 Assert.Equal("/houdini-out/position", osc.receive().address);
                 Assert.Equal("/houdini-out/1", osc.receive().address);
             } finally {
                 Config.settings["MappingOverrides"] = overrides;
                 Config.initialise();
-                Console.SetOut(console);
             }
         }
     }

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using Xunit;
 
 namespace PipeReader.Tests {
@@ -33,21 +32,14 @@ namespace PipeReader.Tests {
         [InlineData(new object[] { 1, 1025 }, "Channel count out of range: 1025")]
         [InlineData(new object[] { 2, 0 }, "Track length out of range: 0")]
         public void BadTokenIsReportedAndTheRestIgnoredUntilReset(object[] tokens, string message) {
-            TextWriter console = Console.Out;
-            var output = new StringWriter();
-            Console.SetOut(output);
-            try {
-                using var houdini = new Houdini();
-                houdini.send(tokens);
-                houdini.send(1, 1, 9f);
-                houdini.reset();
-                houdini.send(1, 1, 4.5f);
-                Assert.Equal(1, houdini.getData());
-                Assert.Equal(4.5f, houdini.database.channels[0].currentValue);
-                Assert.Contains(message, output.ToString());
-            } finally {
-                Console.SetOut(console);
-            }
+            using var houdini = new Houdini();
+            houdini.send(tokens);
+            houdini.send(1, 1, 9f);
+            houdini.reset();
+            houdini.send(1, 1, 4.5f);
+            Assert.Equal(1, houdini.getData());
+            Assert.Equal(4.5f, houdini.database.channels[0].currentValue);
+            Assert.Contains(message, houdini.output.ToString());
         }
     }
 }
