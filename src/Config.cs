@@ -34,7 +34,10 @@ namespace PipeReader {
                     index = Convert.ToInt32(item.Substring(0, separatorIndex));
                 } catch (FormatException) {
                     Console.WriteLine("Expected integer channel index, not name");
-                    index = 0;
+                    continue;
+                } catch (ArgumentOutOfRangeException) {
+                    Console.WriteLine("Expected channel index=address, not " + item);
+                    continue;
                 }
                 string address = item.Substring(separatorIndex + 1);
                 overridesDict.Add(index, address);

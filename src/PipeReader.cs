@@ -82,7 +82,7 @@ namespace PipeReader {
                             database.channels[indexA].currentValue = mySamples[indexA, 0];
                             break;
                         case CommandType.GET_ALL_VALUES:
-                            if (database.channels[indexA].data == null || database.trackLength != trackLength)
+                            if (database.channels[indexA].data == null || database.channels[indexA].data.Length != trackLength)
                             {
                                 database.channels[indexA].data = new float[trackLength];
                             }
@@ -147,7 +147,7 @@ namespace PipeReader {
             rxByte = -1;
             if (myStream.CanRead)
             {
-                for (indexA = 0; indexA < MAX_FIFO_READ; indexA++)
+                for (int readIndex = 0; readIndex < MAX_FIFO_READ; readIndex++)
                 {
                     try
                     {
@@ -157,6 +157,7 @@ namespace PipeReader {
                     {
                         Console.WriteLine(e.Message);
                         NetHelper.tryConnect(ref myClient, ref myStream);
+                        continue;
                     }
                     if (rxByte == -1)
                     {
@@ -462,6 +463,7 @@ namespace PipeReader {
         internal static bool tryConnect(ref TcpClient client, ref NetworkStream stream)
         {
             bool success = false;
+            client?.Close();
             while (success == false)
             {
                 try

@@ -24,6 +24,13 @@ namespace PipeReader.Tests {
                 }
             }
             Assert.Equal(24f, houdini.database.channels[1].sampleRate);
+
+            // One channel at a longer track, then two: channel 1's samples grow to it too
+            houdini.send(2, 4, 24f, 0f, 1, 0f, 1f, 2f, 3f);
+            Assert.Equal(1, houdini.getData());
+            houdini.send(2, 4, 24f, 0f, 2, 0f, 10f, 1f, 11f, 2f, 12f, 3f, 13f);
+            Assert.Equal(2, houdini.getData());
+            Assert.Equal(new[] { 10f, 11f, 12f, 13f }, houdini.database.channels[1].data);
         }
 
         [Fact]
@@ -88,12 +95,12 @@ namespace PipeReader.Tests {
                 Assert.Equal("/houdini-out/0", osc.receive().address);
                 Assert.Equal("/houdini-out/position", osc.receive().address);
 
-                // A name instead of an index maps channel 0
+                // A name instead of an index maps no channel
                 Config.settings["MappingOverrides"] = new StringCollection { "x=position" };
                 Config.initialise();
                 new Sender().send(houdini.database);
                 Assert.Contains("Expected integer channel index, not name", houdini.output.ToString());
-                Assert.Equal("/houdini-out/position", osc.receive().address);
+                Assert.Equal("/houdini-out/0", osc.receive().address);
                 Assert.Equal("/houdini-out/1", osc.receive().address);
             } finally {
                 Config.settings["MappingOverrides"] = overrides;
