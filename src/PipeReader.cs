@@ -395,7 +395,7 @@ namespace PipeReader {
         {
             tokenIndex = 0;
             if (waitingForReset == true) {
-                if (true == resetFlag) {
+                if (resetFlag == true) {
                     resetFlag = false;
                     waitingForReset = false;
                 }
